@@ -40,6 +40,18 @@ namespace RetroKelvinPro
         /// default theme.
         /// </summary>
         public static string LoadSkin() { try { return System.IO.File.Exists(SkinFile) ? System.IO.File.ReadAllText(SkinFile).Trim() : null; } catch { return null; } }
+        /// <summary>
+        /// Where HwUpload posts reports: the address in report-url.txt beside the skin file, or
+        /// the reports.example server that the report dialog names.
+        /// </summary>
+        public static string ReportUrl
+        {
+            get
+            {
+                try { string u = System.IO.File.ReadAllText(System.IO.Path.Combine(Dir, "report-url.txt")).Trim(); if (u != "") return u; } catch { }
+                return "https://reports.example/upload";
+            }
+        }
     }
 
     class PageDef

@@ -137,7 +137,7 @@ namespace RetroKelvinPro
             AppDomain.CurrentDomain.UnhandledException += (s, ue) => LogCrash("AppDomain", ue.ExceptionObject as Exception);
             try
             {
-                Application.Run(new MainForm());
+                RunWindow();
             }
             catch (Exception ex)
             {
@@ -145,6 +145,14 @@ namespace RetroKelvinPro
                 MessageBox.Show("RetroKelvin PRO could not start:\n\n" + ex, "RetroKelvin PRO",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+        }
+
+        // Kept out of Main: Mono loads MainForm's field types, OpenHardwareMonitorLib's among them,
+        // when it compiles the method that creates the form, before the resolver is attached.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void RunWindow()
+        {
+            Application.Run(new MainForm());
         }
 
         // try several folders so it is findable: app dir, then C:\rkpro, then %TEMP%
@@ -316,7 +324,16 @@ namespace RetroKelvinPro
             // The bitmap covers the whole window including its frame, since it uses Width and
             // Height rather than the client area.
             Bitmap bmp = new Bitmap(f.Width, f.Height);
-            f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+            // Mono's DrawToBitmap paints the form alone, without its child controls, so there the
+            // window is copied from the screen instead.
+            if (Type.GetType("Mono.Runtime") != null)
+                using (Graphics g = Graphics.FromImage(bmp))
+                {
+                    Rectangle client = f.RectangleToScreen(f.ClientRectangle);
+                    g.CopyFromScreen(client.Location, new Point(client.X - f.Left, client.Y - f.Top), client.Size);
+                }
+            else
+                f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
             bmp.Save(outp, System.Drawing.Imaging.ImageFormat.Png);
             f.Close();
             Console.WriteLine("SHOT OK " + outp);

@@ -331,7 +331,7 @@ namespace RetroKelvinPro
             return null;
         }
 
-        private static string Kb(int kb)
+        internal static string Kb(int kb)
         {
             if (kb <= 0) return "0 KB";
             // Whole multiples of 1024 print in MB, e.g. 2048 gives "2 MB" but 1536 stays "1536
