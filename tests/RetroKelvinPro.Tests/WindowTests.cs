@@ -207,11 +207,12 @@ namespace RetroKelvinPro.Tests
             MainForm f = Open(6);
             ComboBox drives = Harness.Field<ComboBox>(f, "_dbDrive");
             Assert.Contains(drives.Items.Cast<object>(), d => d.ToString().StartsWith("/  ("));
+            string chosen = drives.SelectedItem.ToString();
             Button run = B(f, "_dbRun");
             run.PerformClick();
             Harness.PumpUntil(() => run.Enabled, 240);
             Assert.Matches(@"Sequential write\s+\d+\.\d MB/s\r\nSequential read\s+\d+\.\d MB/s", L(f, "_dbResult").Text);
-            Assert.False(File.Exists("/rkpro-diskbench.tmp"));
+            Assert.False(File.Exists(Path.Combine(chosen.Substring(0, chosen.IndexOf("  ")), "rkpro-diskbench.tmp")));
 
             string locked = Harness.TempDir();
             File.WriteAllText(Path.Combine(locked, "x"), "");
