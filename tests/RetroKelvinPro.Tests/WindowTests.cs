@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -74,6 +76,46 @@ namespace RetroKelvinPro.Tests
             string first = clock.Text;
             Harness.Pump(1.5);
             Assert.NotEqual(first, clock.Text);
+        }
+
+        /// <summary>Paints a control's Paint handlers onto a bitmap and counts pixels near a colour.</summary>
+        static int Painted(Control c, Rectangle area, Color near)
+        {
+            using (Bitmap b = new Bitmap(c.Width, c.Height))
+            {
+                using (Graphics g = Graphics.FromImage(b))
+                {
+                    g.Clear(c.BackColor);
+                    typeof(Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { new PaintEventArgs(g, new Rectangle(Point.Empty, c.Size)) });
+                }
+                int n = 0;
+                for (int x = area.Left; x < area.Right; x++)
+                    for (int y = area.Top; y < area.Bottom; y++)
+                    {
+                        Color p = b.GetPixel(x, y);
+                        if (Math.Abs(p.R - near.R) + Math.Abs(p.G - near.G) + Math.Abs(p.B - near.B) < 24) n++;
+                    }
+                return n;
+            }
+        }
+
+        [Fact]
+        public void Icons_EveryNavButtonHasItsGlyphAndEachCardItsWatermark()
+        {
+            MainForm f = Open(3);
+            List<PageDef> pages = Harness.Field<List<PageDef>>(f, "_pages");
+            Rectangle icon = new Rectangle(10, 5, 21, 22);
+            foreach (PageDef p in pages)
+            {
+                Color want = p == pages[3] ? p.Accent : Skin.Sub;
+                Assert.True(Painted(p.NavButton, icon, want) >= 6, p.Name);
+                Assert.Equal(0, Painted(p.NavButton, new Rectangle(icon.Right, 5, 5, 22), want));
+            }
+            f.SelectPageForShot(0);
+            Harness.Pump(0.3);
+            Control card = L(Harness.Field<object>(f, "_ovGpu"), "Usage").Parent;
+            Color faint = Color.FromArgb(28 * Skin.Gpu.R / 255 + 227 * Skin.Card.R / 255, 28 * Skin.Gpu.G / 255 + 227 * Skin.Card.G / 255, 28 * Skin.Gpu.B / 255 + 227 * Skin.Card.B / 255);
+            Assert.True(Painted(card, new Rectangle(card.Width / 2, 0, card.Width / 2, card.Height), faint) > 50);
         }
 
         [Fact]
