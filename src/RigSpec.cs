@@ -63,14 +63,16 @@ namespace RetroKelvinPro
             Fsb.Info fs = Fsb.Compute();
             string clock = form != null ? form._cpuClockText : null;
             if (clock == null && fs.CpuMHz > 0) clock = Math.Round(fs.CpuMHz) + " MHz";
-            if (clock == null && node != null && MainForm.MaxClock(node) != null) clock = MainForm.Mhz(MainForm.MaxClock(node));
+            float? sensorClock = MainForm.MaxClock(node);
+            if (clock == null && sensorClock != null) clock = MainForm.Mhz(sensorClock);
             Add(Cpu, "Clock", clock);
             if (fs.Ok)
             {
                 Add(Cpu, "Multiplier", fs.Mult.ToString("0.##", CultureInfo.InvariantCulture) + "x");
                 Add(Cpu, fs.BusLabel, Math.Round(fs.FsbMHz) + " MHz");
             }
-            if (node != null && MainForm.CpuTemp(node) != null) Add(Cpu, "Temperature", MainForm.Deg(MainForm.CpuTemp(node)));
+            float? temp = MainForm.CpuTemp(node);
+            if (temp != null) Add(Cpu, "Temperature", MainForm.Deg(temp));
         }
 
         void GatherGpu(MainForm form)
@@ -134,8 +136,11 @@ namespace RetroKelvinPro
             }
             if (form == null) return;
             foreach (IHardware hw in form.AllHardware())
-                if (hw.HardwareType == HardwareType.HDD)
-                    Add(Disks, "Drive", hw.Name + (MainForm.MaxOf(hw, SensorType.Temperature) != null ? ", " + MainForm.Deg(MainForm.MaxOf(hw, SensorType.Temperature)) : ""));
+            {
+                if (hw.HardwareType != HardwareType.HDD) continue;
+                float? temp = MainForm.MaxOf(hw, SensorType.Temperature);
+                Add(Disks, "Drive", hw.Name + (temp != null ? ", " + MainForm.Deg(temp) : ""));
+            }
         }
 
         void GatherDisplays()
