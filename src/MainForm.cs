@@ -360,6 +360,7 @@ namespace RetroKelvinPro
 
             Panel bot = new Panel();
             bot.Dock = DockStyle.Bottom; bot.Height = 44; bot.BackColor = Skin.Bg;
+            bot.Width = f.ClientSize.Width;
             Button close = new Button();
             close.Text = "Close"; close.Size = new Size(90, 26);
             close.Location = new Point(f.ClientSize.Width - 106, 8);
@@ -421,8 +422,8 @@ namespace RetroKelvinPro
             ForeColor = Skin.Text;
             Font = Skin.F(8.25f);
             BuildShell();
-            SelectPage(keep);
             ResumeLayout(true);
+            SelectPage(keep);
             _timer.Start();
         }
 
@@ -1072,6 +1073,7 @@ namespace RetroKelvinPro
             Panel bot = new Panel();
             bot.Dock = DockStyle.Bottom;
             bot.Height = 52;
+            bot.Width = f.ClientSize.Width;
             bot.BackColor = Skin.Bg;
             Button send = MakeReportBtn("Send to reports.example", Skin.Good);
             Button save = MakeReportBtn("Save to file…", Skin.Card);

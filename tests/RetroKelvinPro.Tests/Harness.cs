@@ -130,7 +130,7 @@ namespace RetroKelvinPro.Tests
             return seen;
         }
 
-        static Button Find(Control c, string text)
+        public static Button Find(Control c, string text)
         {
             foreach (Control child in c.Controls)
             {

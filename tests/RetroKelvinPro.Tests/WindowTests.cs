@@ -318,9 +318,20 @@ namespace RetroKelvinPro.Tests
         public void Skins_TheChoiceIsSavedAndComesBack()
         {
             MainForm f = Open(0);
+            // The CPU card's CLOCK and TEMP captions: the room between them and their distance.
+            Func<int[]> columns = () =>
+            {
+                Control card = L(Harness.Field<object>(f, "_ovCpu"), "Usage").Parent;
+                Control clock = card.Controls.Cast<Control>().First(c => c.Text == "CLOCK");
+                Control temp = card.Controls.Cast<Control>().First(c => c.Text == "TEMP");
+                return new[] { temp.Left - clock.Right, temp.Left - clock.Left };
+            };
+            int[] atStart = columns();
             Harness.Field<ComboBox>(f, "_skinBox").SelectedItem = "Windows XP (Silver)";
             Harness.Pump(0.3);
             Assert.Equal("Windows XP (Silver)", Skin.Current.Name);
+            Assert.True(columns()[0] > 20, "TEMP is right of CLOCK with room: " + columns()[0]);
+            Assert.Equal(atStart[1], columns()[1]);
             Skin.Current = Themes.Default;
             Open(0);
             Assert.Equal("Windows XP (Silver)", Skin.Current.Name);
@@ -330,7 +341,24 @@ namespace RetroKelvinPro.Tests
         public void Licenses_ShowsTheEmbeddedNotices()
         {
             MainForm f = Open(0);
+            // Where the Close button lies in the dialog's client area, read while the dialog is open.
+            Rectangle close = Rectangle.Empty, client = Rectangle.Empty;
+            System.Windows.Forms.Timer look = new System.Windows.Forms.Timer { Interval = 100 };
+            look.Tick += delegate
+            {
+                foreach (Form d in Application.OpenForms)
+                {
+                    Button b = d.Text.Contains("Licenses") ? Harness.Find(d, "Close") : null;
+                    if (b == null) continue;
+                    close = new Rectangle(b.Left + b.Parent.Left, b.Top + b.Parent.Top, b.Width, b.Height);
+                    client = d.ClientRectangle;
+                }
+            };
+            look.Start();
             string said = Harness.Drive(f, () => Harness.Call(f, "ShowLicenses"), "Licenses", "Close");
+            look.Stop();
+            Assert.False(close.IsEmpty);
+            Assert.True(client.Contains(close), close + " inside " + client);
             Assert.Contains("RetroKelvin PRO — Licenses", said);
             Assert.Contains("OpenHardwareMonitorLib", said);
             Assert.Contains("Mozilla Public License", said);
