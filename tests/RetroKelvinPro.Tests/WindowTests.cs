@@ -330,8 +330,9 @@ namespace RetroKelvinPro.Tests
             Harness.Field<ComboBox>(f, "_skinBox").SelectedItem = "Windows XP (Silver)";
             Harness.Pump(0.3);
             Assert.Equal("Windows XP (Silver)", Skin.Current.Name);
-            Assert.True(columns()[0] > 20, "TEMP is right of CLOCK with room: " + columns()[0]);
-            Assert.Equal(atStart[1], columns()[1]);
+            int[] after = columns();
+            Assert.True(after[0] > 20, "TEMP is right of CLOCK with room: " + after[0]);
+            Assert.Equal(atStart[1], after[1]);
             Skin.Current = Themes.Default;
             Open(0);
             Assert.Equal("Windows XP (Silver)", Skin.Current.Name);
