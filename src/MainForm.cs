@@ -407,6 +407,9 @@ namespace RetroKelvinPro
                 p.Root = null; p.Built = false; p.NavButton = null;
             }
             _active = -1;
+            // The log folder box is taken off its page first, so logging keeps writing to its
+            // folder and BuildLogging puts it back on the rebuilt page.
+            if (_logFolder != null && _logFolder.Parent != null) _logFolder.Parent.Controls.Remove(_logFolder);
             // Walks backwards because removing a control shifts the indices of the ones after it.
             for (int i = Controls.Count - 1; i >= 0; i--)
             {
@@ -475,8 +478,11 @@ namespace RetroKelvinPro
                 bool sel = i == index;
                 p.NavButton.ForeColor = sel ? (Skin.Native ? Color.White : Skin.Text) : Skin.Sub;
                 p.NavButton.BackColor = sel ? Skin.NavSel : Skin.Nav;
-                // A new Font is created on each selection for every nav button.
+                // A new Font is created on each selection for every nav button; the old one is
+                // disposed.
+                Font oldFont = p.NavButton.Font;
                 p.NavButton.Font = new Font(Skin.Ui, 9.5f, sel ? FontStyle.Bold : FontStyle.Regular);
+                oldFont.Dispose();
             }
             // build lazily on first visit
             PageDef page = _pages[index];
@@ -1533,14 +1539,14 @@ namespace RetroKelvinPro
             }
 
             string verdict;
-            // GPU wins ties with CPU-bound and both-maxed, but must beat "none" outright. CPU
-            // needs to strictly beat GPU; both-maxed must beat each of the others. For 60 samples
+            // GPU wins ties with CPU-bound and both-maxed. CPU needs to strictly beat GPU;
+            // both-maxed must beat GPU and CPU. Each must beat "none" outright. For 60 samples
             // split 30 GPU, 10 CPU, 0 both, 20 none, the result is GPU.
             if (gpuBound >= cpuBound && gpuBound >= both && gpuBound > none)
                 verdict = ">>  GPU IS THE BOTTLENECK";
-            else if (cpuBound > gpuBound && cpuBound >= both)
+            else if (cpuBound > gpuBound && cpuBound >= both && cpuBound > none)
                 verdict = ">>  CPU IS THE BOTTLENECK  (a single core is maxed)";
-            else if (both > gpuBound && both > cpuBound)
+            else if (both > gpuBound && both > cpuBound && both > none)
                 verdict = ">>  CPU AND GPU BOTH MAXED";
             else
                 verdict = ">>  NOT LIMITED  (menus, frame cap, or light load)";
@@ -1642,7 +1648,7 @@ namespace RetroKelvinPro
             fl.Location = new Point(2, y + 4);
             root.Controls.Add(fl);
 
-            _logFolder = new TextBox();
+            if (_logFolder == null) _logFolder = new TextBox();
             _logFolder.Location = new Point(80, y);
             _logFolder.Width = root.ClientSize.Width - 230;
             _logFolder.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
@@ -1665,7 +1671,7 @@ namespace RetroKelvinPro
             root.Controls.Add(_logBrowse);
 
             _logToggle = new Button();
-            _logToggle.Text = "Start logging";
+            _logToggle.Text = _logging ? "Stop logging" : "Start logging";
             _logToggle.FlatStyle = FlatStyle.Flat;
             _logToggle.ForeColor = Skin.Text;
             _logToggle.BackColor = Skin.Card;
@@ -1689,7 +1695,7 @@ namespace RetroKelvinPro
             _logStatus.AutoSize = true;
             _logStatus.Font = Skin.F(9f);
             _logStatus.ForeColor = Skin.Sub;
-            _logStatus.Text = "Not logging.";
+            _logStatus.Text = _logging ? "Logging to " + _logFolder.Text.Trim() : "Not logging.";
             _logStatus.Location = new Point(2, y);
             root.Controls.Add(_logStatus);
 

@@ -28,6 +28,13 @@ namespace RetroKelvinPro.Tests
         }
 
         [Fact]
+        public void Ddr2ClockCodes_AreReadAsQuarterAndThirdNanoseconds()
+        {
+            string text = Replay.Run(Capture("core2-capture.txt").Replace("FF 25 FF", "FF 3D FF"));
+            Assert.Contains("slot 1 = DDR2 DDR2-530  Samsung", text);
+        }
+
+        [Fact]
         public void AmdK8_GivesTheHtClockAndOnDieController()
         {
             string text = Replay.Run(Capture("k8-capture.txt"));

@@ -227,6 +227,13 @@ namespace RetroKelvinPro.Tests
             start.PerformClick();
             Assert.StartsWith("Stopped early.", L(f, "_bnStatus").Text);
             Assert.Contains("NOT LIMITED", L(f, "_bnVerdict").Text);
+
+            // One maxed core in ten otherwise idle samples is no CPU bottleneck.
+            Harness.Field<List<float>>(f, "_bnBusiestCore").AddRange(new[] { 100f, 5, 5, 5, 5, 5, 5, 5, 5, 5 });
+            Harness.Field<List<float>>(f, "_bnCpu").AddRange(new float[10]);
+            Harness.Field<List<float>>(f, "_bnGpu").AddRange(new float[10]);
+            Harness.Call(f, "FinishBottleneck", true);
+            Assert.Contains("NOT LIMITED", L(f, "_bnVerdict").Text);
         }
 
         [Fact]
@@ -310,8 +317,17 @@ namespace RetroKelvinPro.Tests
             Assert.Equal(2, lines.Length);
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d,47,[\d.]*,,55,37,,2280,[\d.]+$", lines[1]);
             Assert.StartsWith("Last row @", L(f, "_logPreview").Text);
+
+            // A skin switch while logging keeps the folder and the running state.
+            Harness.Field<ComboBox>(f, "_skinBox").SelectedItem = "Classic (Win2000)";
+            Harness.Pump(0.3);
+            toggle = B(f, "_logToggle");
+            Assert.Equal(dir, Harness.Field<TextBox>(f, "_logFolder").Text);
+            Assert.Equal("Stop logging", toggle.Text);
+            Harness.Call(f, "WriteLogRow");
+            Assert.Equal(3, File.ReadAllLines(Path.Combine(dir, "retrokelvin-" + DateTime.Now.ToString("yyyy-MM-dd") + ".csv")).Length);
             toggle.PerformClick();
-            Assert.Equal("Stopped. 1 rows written.", L(f, "_logStatus").Text);
+            Assert.Equal("Stopped. 2 rows written.", L(f, "_logStatus").Text);
         }
 
         [Fact]
