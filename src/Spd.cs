@@ -244,10 +244,10 @@ namespace RetroKelvinPro
                 // tCK byte 9: high nibble whole, low nibble tenths; DDR2 codes A-E as .25, .33,
                 // .66, .75 and .875
                 byte tck = ReadByte(smb, a, 9);
-                int tenths = tck & 0xF;
+                int lowNibble = tck & 0xF;
                 // Example: tck 0x50 gives 5.0 ns, so 2000/5 = 400 MT/s, PC-3200; DDR2 0x3D gives
                 // 3.75 ns.
-                double ns = (tck >> 4) + (type == 0x08 && tenths >= 0xA && tenths <= 0xE ? new[] { 0.25, 0.33, 0.66, 0.75, 0.875 }[tenths - 0xA] : tenths * 0.1);
+                double ns = (tck >> 4) + (type == 0x08 && lowNibble >= 0xA && lowNibble <= 0xE ? new[] { 0.25, 0.33, 0.66, 0.75, 0.875 }[lowNibble - 0xA] : lowNibble * 0.1);
                 // A zero tCK leaves Speed blank rather than dividing by zero.
                 if (ns > 0)
                 {
