@@ -312,7 +312,8 @@ namespace RetroKelvinPro.Tests
             folder.Text = dir;
             toggle.PerformClick();
             Harness.Pump(1.5);
-            string[] lines = File.ReadAllLines(Path.Combine(dir, "retrokelvin-" + DateTime.Now.ToString("yyyy-MM-dd") + ".csv"));
+            string csv = Path.Combine(dir, "retrokelvin-" + DateTime.Now.ToString("yyyy-MM-dd") + ".csv");
+            string[] lines = File.ReadAllLines(csv);
             Assert.Equal("time,cpu_temp_c,cpu_load_pct,cpu_clock_mhz,gpu_temp_c,gpu_load_pct,gpu_clock_mhz,top_fan_rpm,ram_load_pct", lines[0]);
             Assert.Equal(2, lines.Length);
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d,47,[\d.]*,,55,37,,2280,[\d.]+$", lines[1]);
@@ -325,7 +326,7 @@ namespace RetroKelvinPro.Tests
             Assert.Equal(dir, Harness.Field<TextBox>(f, "_logFolder").Text);
             Assert.Equal("Stop logging", toggle.Text);
             Harness.Call(f, "WriteLogRow");
-            Assert.Equal(3, File.ReadAllLines(Path.Combine(dir, "retrokelvin-" + DateTime.Now.ToString("yyyy-MM-dd") + ".csv")).Length);
+            Assert.Equal(3, File.ReadAllLines(csv).Length);
             toggle.PerformClick();
             Assert.Equal("Stopped. 2 rows written.", L(f, "_logStatus").Text);
         }
