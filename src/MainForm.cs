@@ -120,17 +120,17 @@ namespace RetroKelvinPro
             {
                 try
                 {
-                    RetroKelvinPro.Fsb.Info _fi = RetroKelvinPro.Fsb.Compute();
+                    RetroKelvinPro.Fsb.Info info = RetroKelvinPro.Fsb.Compute();
                     // Only a positive measured clock replaces the text; zero or negative leaves
                     // the field null, so the Overview keeps the OHM sensor clock.
-                    if (_fi.CpuMHz > 0) _cpuClockText = (int)Math.Round(_fi.CpuMHz) + " MHz";
+                    if (info.CpuMHz > 0) _cpuClockText = (int)Math.Round(info.CpuMHz) + " MHz";
                     // A successful measurement wins. Otherwise the first module's SPD speed is
                     // used, and only when it is non-empty.
-                    if (_fi.Ok) _ramSpeedText = (int)Math.Round(_fi.MemMHz) + " MHz";
+                    if (info.Ok) _ramSpeedText = (int)Math.Round(info.MemMHz) + " MHz";
                     else
                     {
-                        var _sp = RetroKelvinPro.Spd.ReadAll();
-                        if (_sp.Count > 0 && _sp[0].SpeedShort != "") _ramSpeedText = _sp[0].SpeedShort;
+                        var modules = RetroKelvinPro.Spd.ReadAll();
+                        if (modules.Count > 0 && modules[0].SpeedShort != "") _ramSpeedText = modules[0].SpeedShort;
                     }
                 } catch { }
                 // Re-measures the clock every 2 s until the form closes; the flag is checked again
@@ -142,8 +142,8 @@ namespace RetroKelvinPro
                     if (!_clockPolling) return;
                     try
                     {
-                        double cm = RetroKelvinPro.Tsc.MeasureMHzQuick();
-                        if (cm > 0) _cpuClockText = (int)Math.Round(cm) + " MHz";
+                        double mhz = RetroKelvinPro.Tsc.MeasureMHzQuick();
+                        if (mhz > 0) _cpuClockText = (int)Math.Round(mhz) + " MHz";
                     }
                     catch { }
                 }
@@ -225,9 +225,9 @@ namespace RetroKelvinPro
             int yy = 62;
             for (int pi = 0; pi < _pages.Count; pi++)
             {
-                PageDef f = _pages[pi];
+                PageDef page = _pages[pi];
                 Button b = new Button();
-                b.Text = f.Name;
+                b.Text = page.Name;
                 // The Tag holds the page index; NavClick and the Paint handler both cast it back
                 // to int, so it must stay an int.
                 b.Tag = pi;
@@ -244,8 +244,8 @@ namespace RetroKelvinPro
                 b.Click += NavClick;
                 // Copied into locals so each button's Paint closure keeps its own glyph and accent
                 // rather than the loop's last page.
-                Glyph gl = f.Icon;
-                Color ac = f.Accent;
+                Glyph gl = page.Icon;
+                Color ac = page.Accent;
                 b.Paint += delegate(object s, PaintEventArgs pe)
                 {
                     Button bb = (Button)s;
@@ -257,7 +257,7 @@ namespace RetroKelvinPro
                         new RectangleF(12, (bb.Height - 17) / 2f, 17, 17), gc, 1.5f);
                 };
                 nav.Controls.Add(b);
-                f.NavButton = b;
+                page.NavButton = b;
                 // Buttons stack at 32 px steps starting at y = 62; nine pages end at 62 + 9 × 32 =
                 // 350 px.
                 yy += 32;
@@ -874,18 +874,18 @@ namespace RetroKelvinPro
             if (ram != null)
             {
                 // Card title: used / total memory in GB; usage from the same figures.
-                float? _used = Named(ram, SensorType.Data, "Used Memory");
-                float? _avail = Named(ram, SensorType.Data, "Available Memory");
+                float? used = Named(ram, SensorType.Data, "Used Memory");
+                float? avail = Named(ram, SensorType.Data, "Available Memory");
                 float? use;
                 { float? t; t = null;
                   // Load is derived from used / (used + available); for 1.5 GB used and 2.5 GB
                   // available that is 1.5 / 4.0 × 100 = 37.5 %, and the title reads "1.5 / 4.0
                   // GB". A zero total leaves the load null instead of dividing by zero.
-                  if (_used != null && _avail != null)
+                  if (used != null && avail != null)
                   {
-                      float total = _used.Value + _avail.Value;
-                      if (total > 0) t = _used.Value / total * 100f;
-                      _ovRam.Name.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0} / {1:0.0} GB", _used.Value, total);
+                      float total = used.Value + avail.Value;
+                      if (total > 0) t = used.Value / total * 100f;
+                      _ovRam.Name.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0} / {1:0.0} GB", used.Value, total);
                   }
                   use = t; }
                 // Falls back to OHM's own "Memory" load sensor when the two data sensors are not
@@ -979,14 +979,14 @@ namespace RetroKelvinPro
         private void RenderSummary(Panel root, RigSpec spec, int w)
         {
             // Blocks start at y = 30, below the section header, where the loading label stood.
-            int sm = 30;
-            AddSpecBlock(root, "PROCESSOR", Skin.Cpu, spec.Cpu, ref sm, w);
-            AddSpecBlock(root, "GRAPHICS", Skin.Gpu, spec.Gpu, ref sm, w);
-            AddSpecBlock(root, "MEMORY", Skin.Ram, spec.Ram, ref sm, w);
-            AddSpecBlock(root, "MAINBOARD", Skin.Head, spec.Board, ref sm, w);
-            AddSpecBlock(root, "STORAGE", Skin.Violet, spec.Disks, ref sm, w);
-            AddSpecBlock(root, "DISPLAYS", Skin.Temp, spec.Displays, ref sm, w);
-            AddSpecBlock(root, "OPERATING SYSTEM", Skin.Good, spec.Os, ref sm, w);
+            int y = 30;
+            AddSpecBlock(root, "PROCESSOR", Skin.Cpu, spec.Cpu, ref y, w);
+            AddSpecBlock(root, "GRAPHICS", Skin.Gpu, spec.Gpu, ref y, w);
+            AddSpecBlock(root, "MEMORY", Skin.Ram, spec.Ram, ref y, w);
+            AddSpecBlock(root, "MAINBOARD", Skin.Head, spec.Board, ref y, w);
+            AddSpecBlock(root, "STORAGE", Skin.Violet, spec.Disks, ref y, w);
+            AddSpecBlock(root, "DISPLAYS", Skin.Temp, spec.Displays, ref y, w);
+            AddSpecBlock(root, "OPERATING SYSTEM", Skin.Good, spec.Os, ref y, w);
 
             // Optional: gather a pre-filled report, SHOW it in full, and let the
             // user choose to save it locally and/or send it for support. Nothing
@@ -995,7 +995,7 @@ namespace RetroKelvinPro
             rep.Text = "Hardware report…";
             rep.Font = Skin.F(9f);
             rep.Size = new Size(160, 28);
-            rep.Location = new Point(2, sm);
+            rep.Location = new Point(2, y);
             rep.FlatStyle = Skin.Native ? FlatStyle.System : FlatStyle.Flat;
             if (!Skin.Native) { rep.FlatAppearance.BorderColor = Skin.Line; rep.BackColor = Skin.Card; rep.ForeColor = Skin.Text; }
             rep.Click += delegate { ShowHardwareReport(); };
@@ -1006,9 +1006,9 @@ namespace RetroKelvinPro
             remark.ForeColor = Skin.Faint;
             remark.AutoSize = false;
             remark.Size = new Size(w - 175, 40);
-            remark.Location = new Point(170, sm - 2);
+            remark.Location = new Point(170, y - 2);
             root.Controls.Add(remark);
-            sm += 44;
+            y += 44;
         }
 
         // Show the exact report text (nothing hidden), then let the user save it
@@ -1742,7 +1742,7 @@ namespace RetroKelvinPro
                 System.IO.File.Delete(probe);
             }
             catch (Exception ex) { MessageBox.Show(this, "That folder can't be written to:\r\n\r\n" + ex.Message, "RetroKelvin PRO"); return; }
-            IsLocalWarn(folder);
+            WarnIfLocal(folder);
             // _logNext = now makes the first row get written on the next tick rather than a full
             // interval later.
             _logging = true; _logRows = 0; _logNext = DateTime.Now;
@@ -1750,7 +1750,7 @@ namespace RetroKelvinPro
             _logStatus.Text = "Logging to " + folder;
         }
 
-        private void IsLocalWarn(string folder)
+        private void WarnIfLocal(string folder)
         {
             try
             {

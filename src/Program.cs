@@ -206,12 +206,12 @@ namespace RetroKelvinPro
 
         // Granular bisect: log each stage so a native crash leaves the last
         // completed stage in the log.
-        static void RunProbe(string pf)
+        static void RunProbe(string outPath)
         {
-            Action<string> log = m => { try { File.AppendAllText(pf, m + "\r\n"); } catch { } };
+            Action<string> log = m => { try { File.AppendAllText(outPath, m + "\r\n"); } catch { } };
             // WriteAllText truncates the previous run's log. Every later stage appends, and each
             // is flushed immediately so it survives a hard crash.
-            try { File.WriteAllText(pf, "PROBE START " + DateTime.Now + "\r\n"); } catch { }
+            try { File.WriteAllText(outPath, "PROBE START " + DateTime.Now + "\r\n"); } catch { }
             try
             {
                 log("new Computer");
@@ -271,9 +271,9 @@ namespace RetroKelvinPro
             }
         }
 
-        static void RunStress(string pf)
+        static void RunStress(string outPath)
         {
-            try { File.WriteAllText(pf, "STRESS START " + DateTime.Now + "\r\n"); } catch { }
+            try { File.WriteAllText(outPath, "STRESS START " + DateTime.Now + "\r\n"); } catch { }
             try
             {
                 var pc = new Computer();
@@ -291,18 +291,18 @@ namespace RetroKelvinPro
                     // file, so it always holds only the latest progress line.
                     if (i % 5 == 0)
                     {
-                        try { File.WriteAllText(pf, "iter " + i + "  caught_faults=" + faults + "\r\n"); } catch { }
+                        try { File.WriteAllText(outPath, "iter " + i + "  caught_faults=" + faults + "\r\n"); } catch { }
                     }
                     Thread.Sleep(200);
                 }
                 pc.Close();
                 // Appends after the last heartbeat line. This line is only reached if the process
                 // survived all iterations.
-                try { File.AppendAllText(pf, "STRESS DONE  iters=" + 400 + "  caught_faults=" + faults + "  -> CSE CATCH WORKS\r\n"); } catch { }
+                try { File.AppendAllText(outPath, "STRESS DONE  iters=" + 400 + "  caught_faults=" + faults + "  -> CSE CATCH WORKS\r\n"); } catch { }
             }
             catch (Exception ex)
             {
-                try { File.AppendAllText(pf, "OUTER MANAGED EXCEPTION: " + ex + "\r\n"); } catch { }
+                try { File.AppendAllText(outPath, "OUTER MANAGED EXCEPTION: " + ex + "\r\n"); } catch { }
             }
         }
 

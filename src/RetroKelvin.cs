@@ -444,16 +444,16 @@ static class Chipset {
         }
 
         /* Southbridge — first device on bus 0 exhibiting the LPC/ISA class code */
-        for (byte fn = 0; fn < 32; fn++) {
+        for (byte dev = 0; dev < 32; dev++) {
             uint id;
             // Absent devices are skipped before the class register is read.
-            if (!Ring0.ReadPci(Ring0.PciAddr(0, fn, 0), 0, out id) || id == uint.MaxValue) {
+            if (!Ring0.ReadPci(Ring0.PciAddr(0, dev, 0), 0, out id) || id == uint.MaxValue) {
                 continue;
             }
             uint cls;
             // Register 8 bits 31:16 are the base class and subclass, where 0x0601 is an ISA
             // bridge. Only the first match is reported.
-            if (Ring0.ReadPci(Ring0.PciAddr(0, fn, 0), 8, out cls) && ((cls >> 16) & 0xFFFF) == 0x0601) {
+            if (Ring0.ReadPci(Ring0.PciAddr(0, dev, 0), 8, out cls) && ((cls >> 16) & 0xFFFF) == 0x0601) {
                 board.Add(new[] { "Southbridge", Name((ushort)(id & 0xFFFF), (ushort)(id >> 16)) });
                 break;
             }

@@ -216,7 +216,7 @@ namespace RetroKelvinPro
             return false;
         }
 
-        static SpdModule Decode(SmBus smb, byte a, byte type)
+        static SpdModule Decode(SmBus smb, byte slave, byte type)
         {
             SpdModule m = new SpdModule();
             m.Type = TypeName(type);
@@ -227,7 +227,7 @@ namespace RetroKelvinPro
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 for (byte o = 73; o <= 90; o++)
                 {
-                    byte v = ReadByte(smb, a, o);
+                    byte v = ReadByte(smb, slave, o);
                     // Non-printable bytes are dropped, so padding and garbage do not reach the
                     // part number.
                     if (v >= 32 && v < 127) sb.Append((char)v);
@@ -236,14 +236,14 @@ namespace RetroKelvinPro
                 // Manufacturer bytes 64-71 (first non-0x7F short)
                 for (byte o = 64; o <= 71; o++)
                 {
-                    byte v = ReadByte(smb, a, o);
+                    byte v = ReadByte(smb, slave, o);
                     // 0x7F continuation codes and zeros are skipped; only the first real ID byte
                     // is looked up, so the bank is not taken into account.
                     if (v != 0x7F && v != 0) { m.Manufacturer = Jedec(v); break; }
                 }
                 // tCK byte 9: high nibble whole, low nibble tenths; DDR2 codes A-E as .25, .33,
                 // .66, .75 and .875
-                byte tck = ReadByte(smb, a, 9);
+                byte tck = ReadByte(smb, slave, 9);
                 int lowNibble = tck & 0xF;
                 // Example: tck 0x50 gives 5.0 ns, so 2000/5 = 400 MT/s, PC-3200; DDR2 0x3D gives
                 // 3.75 ns.
@@ -265,7 +265,7 @@ namespace RetroKelvinPro
                 // decoded for DDR3.
                 for (byte o = 128; o <= 145; o++)
                 {
-                    byte v = ReadByte(smb, a, o);
+                    byte v = ReadByte(smb, slave, o);
                     if (v >= 32 && v < 127) sb.Append((char)v);
                 }
                 m.PartNumber = sb.ToString().Trim();
