@@ -128,10 +128,10 @@ namespace RetroKelvinPro
                 {
                     // Pentium M / Core / Core 2 (+): MSR 198 (PERF_STATUS), ratio in bits 15:8
                     // of the low half; fall back to bits 15:8 of the high half.
-                    double mult = (double)((lo >> 8) & 0xFF);
+                    double mult = (lo >> 8) & 0xFF;
                     // Out of range, the low byte is replaced by the high-half byte, which is then
                     // checked again.
-                    if (mult < 4 || mult > 60) mult = (double)((hi >> 8) & 0xFF);
+                    if (mult < 4 || mult > 60) mult = (hi >> 8) & 0xFF;
                     if (mult >= 4 && mult <= 60)
                     {
                         r.Mult = mult; r.Ok = true; r.BusPump = 4;

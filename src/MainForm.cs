@@ -120,7 +120,7 @@ namespace RetroKelvinPro
             {
                 try
                 {
-                    RetroKelvinPro.Fsb.Info info = RetroKelvinPro.Fsb.Compute();
+                    Fsb.Info info = Fsb.Compute();
                     // Only a positive measured clock replaces the text; zero or negative leaves
                     // the field null, so the Overview keeps the OHM sensor clock.
                     if (info.CpuMHz > 0) _cpuClockText = (int)Math.Round(info.CpuMHz) + " MHz";
@@ -129,7 +129,7 @@ namespace RetroKelvinPro
                     if (info.Ok) _ramSpeedText = (int)Math.Round(info.MemMHz) + " MHz";
                     else
                     {
-                        var modules = RetroKelvinPro.Spd.ReadAll();
+                        var modules = Spd.ReadAll();
                         if (modules.Count > 0 && modules[0].SpeedShort != "") _ramSpeedText = modules[0].SpeedShort;
                     }
                 } catch { }
@@ -142,7 +142,7 @@ namespace RetroKelvinPro
                     if (!_clockPolling) return;
                     try
                     {
-                        double mhz = RetroKelvinPro.Tsc.MeasureMHzQuick();
+                        double mhz = Tsc.MeasureMHzQuick();
                         if (mhz > 0) _cpuClockText = (int)Math.Round(mhz) + " MHz";
                     }
                     catch { }
@@ -438,18 +438,18 @@ namespace RetroKelvinPro
             if (!Skin.Native) return;
             foreach (Control c in parent.Controls)
             {
-                if (c is System.Windows.Forms.Button)
+                if (c is Button button)
                 {
-                    ((System.Windows.Forms.Button)c).FlatStyle = FlatStyle.System;
-                    ((System.Windows.Forms.Button)c).UseVisualStyleBackColor = true;
+                    button.FlatStyle = FlatStyle.System;
+                    button.UseVisualStyleBackColor = true;
                 }
-                else if (c is System.Windows.Forms.ComboBox)
+                else if (c is ComboBox combo)
                 {
-                    ((System.Windows.Forms.ComboBox)c).FlatStyle = FlatStyle.System;
+                    combo.FlatStyle = FlatStyle.System;
                 }
-                else if (c is System.Windows.Forms.TextBox)
+                else if (c is TextBox box)
                 {
-                    ((System.Windows.Forms.TextBox)c).BorderStyle = BorderStyle.Fixed3D;
+                    box.BorderStyle = BorderStyle.Fixed3D;
                 }
                 // Recurses into every control, so buttons and inputs nested inside cards and
                 // panels are also restyled.
@@ -876,18 +876,16 @@ namespace RetroKelvinPro
                 // Card title: used / total memory in GB; usage from the same figures.
                 float? used = Named(ram, SensorType.Data, "Used Memory");
                 float? avail = Named(ram, SensorType.Data, "Available Memory");
-                float? use;
-                { float? t; t = null;
-                  // Load is derived from used / (used + available); for 1.5 GB used and 2.5 GB
-                  // available that is 1.5 / 4.0 × 100 = 37.5 %, and the title reads "1.5 / 4.0
-                  // GB". A zero total leaves the load null instead of dividing by zero.
-                  if (used != null && avail != null)
-                  {
-                      float total = used.Value + avail.Value;
-                      if (total > 0) t = used.Value / total * 100f;
-                      _ovRam.Name.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0} / {1:0.0} GB", used.Value, total);
-                  }
-                  use = t; }
+                float? use = null;
+                // Load is derived from used / (used + available); for 1.5 GB used and 2.5 GB
+                // available that is 1.5 / 4.0 × 100 = 37.5 %, and the title reads "1.5 / 4.0
+                // GB". A zero total leaves the load null instead of dividing by zero.
+                if (used != null && avail != null)
+                {
+                    float total = used.Value + avail.Value;
+                    if (total > 0) use = used.Value / total * 100f;
+                    _ovRam.Name.Text = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0} / {1:0.0} GB", used.Value, total);
+                }
                 // Falls back to OHM's own "Memory" load sensor when the two data sensors are not
                 // both present.
                 if (use == null) use = Named(ram, SensorType.Load, "Memory");
@@ -965,7 +963,7 @@ namespace RetroKelvinPro
                 RigSpec spec = RigSpec.Gather(this);
                 try
                 {
-                    BeginInvoke((System.Windows.Forms.MethodInvoker)delegate()
+                    BeginInvoke((MethodInvoker)delegate()
                     {
                         root.Controls.Remove(loading);
                         RenderSummary(root, spec, w);
@@ -1251,12 +1249,10 @@ namespace RetroKelvinPro
 
         private void AppendSensors(IHardware hw, StringBuilder sb, int depth)
         {
-            bool has = false;
-            foreach (ISensor s in hw.Sensors) { has = true; break; }
             List<ISensor> list = new List<ISensor>(hw.Sensors);
             // A node gets a header only if it has sensors or sub-hardware, so empty leaf nodes add
             // nothing.
-            if (has || hw.SubHardware.Length > 0)
+            if (list.Count > 0 || hw.SubHardware.Length > 0)
             {
                 sb.AppendLine(); sb.AppendLine(hw.Name);
             }
@@ -1264,7 +1260,7 @@ namespace RetroKelvinPro
             // tick to tick.
             list.Sort(delegate(ISensor a, ISensor b)
             {
-                int c = ((IComparable)a.SensorType).CompareTo(b.SensorType);
+                int c = a.SensorType.CompareTo(b.SensorType);
                 return c == 0 ? string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase) : c;
             });
             // Winbond W83627HF: show the CPU core voltage from SuperIO.CpuVCore
@@ -1290,8 +1286,7 @@ namespace RetroKelvinPro
         // human-readable, per-unit sensor value (generic — no product names)
         private static string FormatSensor(ISensor s)
         {
-            float? v = s.Value;
-            if (v == null) return "—";
+            if (s.Value == null) return "—";
             float val = s.Value.Value;
             switch (s.SensorType)
             {
@@ -1945,12 +1940,11 @@ namespace RetroKelvinPro
                 string res; string err = null;
                 try { res = MemBench.Run(); }
                 catch (Exception ex) { res = null; err = ex.Message; }
-                string final = (err != null ? ("Failed: " + err) : res);
                 // Results go back to the UI thread; if the form is already closed, BeginInvoke
                 // throws and the result is dropped.
                 try { BeginInvoke((MethodInvoker)delegate()
                 {
-                    _mbResult.Text = err != null ? "Failed." : final;
+                    _mbResult.Text = err != null ? "Failed." : res;
                     _mbStatus.Text = err != null ? ("Error: " + err) : "Done.";
                     _mbBusy = false; _mbRun.Enabled = true;
                 }); } catch { }

@@ -285,8 +285,7 @@ namespace RetroKelvinPro
                 // 400 polls with a 200 ms sleep between them give about 80 seconds of stress.
                 for (int i = 0; i < 400; i++)
                 {
-                    bool fired = StressPoll(pc, v);
-                    if (fired) faults++;
+                    if (StressPoll(pc, v)) faults++;
                     // Heartbeat on iterations 0, 5, 10 and so on. WriteAllText overwrites the
                     // file, so it always holds only the latest progress line.
                     if (i % 5 == 0)

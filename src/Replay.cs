@@ -92,8 +92,7 @@ namespace RetroKelvinPro
             uint curDev = 0, curFn = 0; bool havePciFn = false;
             uint curSlave = 0; bool spdValid = false;
 
-            string nlFix = dumpText.Replace("\r\n", "\n");
-            foreach (string line in nlFix.Split('\n'))
+            foreach (string line in dumpText.Replace("\r\n", "\n").Split('\n'))
             {
                 string tl = line.TrimStart();
                 // The clock line is taken from any section, and before the header checks, so its
@@ -162,10 +161,9 @@ namespace RetroKelvinPro
 
         private static void ParsePci(string tl, ref uint dev, ref uint fn, ref bool have)
         {
-            int c;
             // A device header looks like "bb:dd.f ... VEN=", with a two-digit decimal device at
             // positions 3 to 4 and a one-digit function at 6.
-            if (tl.Length >= 7 && tl[2] == ':' && (c = tl.IndexOf('.')) == 5 && tl.IndexOf("VEN=") > 0)
+            if (tl.Length >= 7 && tl[2] == ':' && tl.IndexOf('.') == 5 && tl.IndexOf("VEN=") > 0)
             {
                 uint d0;
                 if (TryDec(tl.Substring(3, 2), out d0))

@@ -48,7 +48,7 @@ class CpuDetail {
             int family = (int)((eax1 >> 8) & 0xF) + (((eax1 >> 8) & 0xF) == 0xF ? (int)((eax1 >> 20) & 0xFF) : 0);
             // Model gets the extended nibble shifted left by 4 for base family 6 or 0xF. For
             // example, EAX 0x000106A5 gives model 0xA + (1 << 4) = 26.
-            int model = (int)((eax1 >> 4) & 0xF) + (((int)((eax1 >> 8) & 0xF) == 0xF || (int)((eax1 >> 8) & 0xF) == 6) ? (int)(eax1 >> 16 & 0xF) << 4 : 0);
+            int model = (int)((eax1 >> 4) & 0xF) + ((((eax1 >> 8) & 0xF) == 0xF || ((eax1 >> 8) & 0xF) == 6) ? (int)(eax1 >> 16 & 0xF) << 4 : 0);
             cpu.Family = family;
             cpu.Model = model;
             cpu.Stepping = (int)(eax1 & 0xF);
