@@ -1671,13 +1671,7 @@ namespace RetroKelvinPro
             _logToggle.ForeColor = Skin.Text;
             _logToggle.BackColor = Skin.Card;
             _logToggle.FlatAppearance.BorderColor = Skin.Warn;
-            _logToggle.Size = new Size(50, 24);
             _logToggle.Cursor = Cursors.Hand;
-            _logToggle.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            _logToggle.Location = new Point(root.ClientSize.Width - 54, y - 1);
-            _logToggle.Width = 54;
-            // Removed here and added again further down with its final size and position.
-            root.Controls.Remove(_logToggle); // laid out below
             y += 34;
             _logToggle.Size = new Size(150, 26);
             _logToggle.Location = new Point(2, y);
