@@ -1,11 +1,6 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.ExceptionServices;
-using System.Security;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using OpenHardwareMonitor.Hardware;
 
 namespace RetroKelvinPro
