@@ -21,6 +21,8 @@ namespace RetroKelvinPro
     internal static class Spd
     {
         internal struct SmBus { public uint Base; public bool Nvidia; }
+        /// <summary>Fractions of a nanosecond for the DDR2 tCK low-nibble codes A to E.</summary>
+        static readonly double[] Ddr2TckFractions = { 0.25, 0.33, 0.66, 0.75, 0.875 };
 
         public static List<SpdModule> ReadAll()
         {
@@ -247,7 +249,7 @@ namespace RetroKelvinPro
                 int lowNibble = tck & 0xF;
                 // Example: tck 0x50 gives 5.0 ns, so 2000/5 = 400 MT/s, PC-3200; DDR2 0x3D gives
                 // 3.75 ns.
-                double ns = (tck >> 4) + (type == 0x08 && lowNibble >= 0xA && lowNibble <= 0xE ? new[] { 0.25, 0.33, 0.66, 0.75, 0.875 }[lowNibble - 0xA] : lowNibble * 0.1);
+                double ns = (tck >> 4) + (type == 0x08 && lowNibble >= 0xA && lowNibble <= 0xE ? Ddr2TckFractions[lowNibble - 0xA] : lowNibble * 0.1);
                 // A zero tCK leaves Speed blank rather than dividing by zero.
                 if (ns > 0)
                 {
